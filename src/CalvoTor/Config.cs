@@ -77,7 +77,7 @@ namespace CalvoTor
         public Config()
         {
             Clear();
-            EncryptionHelper.BuildAesEncryptor("AES_PASSPHRASE_PLACEHOLDER");
+            EncryptionHelper.BuildAesEncryptor("CalvoTorCredentialPassphrase2026");
         }
 
         // read configuration file
@@ -152,7 +152,7 @@ namespace CalvoTor
             {
                 // The whole exception text is logged between braces so that multi-line stack
                 // traces stay grouped together.
-                DirSyncLogger.LogIt(null, "Error while reading configuration file: " + System.Environment.NewLine +
+                CalvoTor.DirSyncLogger.LogIt(null, "Error while reading configuration file: " + System.Environment.NewLine +
                                           "{" + System.Environment.NewLine +
                                           e.ToString() + System.Environment.NewLine + 
                                           "}", Logger.LogLevel.ERROR, Logger.LogType.BOTH);
@@ -766,7 +766,8 @@ namespace CalvoTor
                 OFF = 0,
                 POSITIVE = 1,
                 NEGATIVE = 2,
-                BOTH = 3
+                BOTH = 3,
+                DRAVOTEC = 4
             }
             #endregion
             #region Members

@@ -293,11 +293,11 @@ namespace CalvoTor
                                     }
 
                                     upload = true;
-                                    // With ABORT handling, an address list that exceeded the
+                                    // With DROPFILE handling, an address list that exceeded the
                                     // maximum length blocks the upload, while the archive and
                                     // output file are still written.
                                     if (faxInboundResult != null && faxInboundResult.HasErrors
-                                        && baseSyncConfig.FaxInboundSettings.ErrorHandling == Config.FaxInboundOptions.ErrorHandlingOptions.ABORT
+                                        && baseSyncConfig.FaxInboundSettings.ErrorHandling == Config.FaxInboundOptions.ErrorHandlingOptions.DROPFILE
                                         && baseSyncConfig.SyncType == Config.SyncConfig.DirSyncType.FAXINBOUND)
                                     {
                                         upload = false;
@@ -2060,7 +2060,7 @@ namespace CalvoTor
         /// </summary>
         private static bool CheckADAccount(SearchResult resultItem, Config.DirectoryRequest RequestConfig)
         {
-            if (RequestConfig.UserAccountChecks == Config.DirectoryRequest.ActiveDirectoryUserAccountControlCheck.NONE)
+            if (RequestConfig.UserAccountChecks == Config.DirectoryRequest.ADUserAccountChecks.NOCHECKS)
             {
                 return true;
             }

@@ -730,7 +730,7 @@ namespace CalvoTor
     {
         string _fieldName;
         string _content;
-        CalvoTor.Config.TypeOfDelimiters _delimiter;
+        Config.TypeOfDelimiters _delimiter;
 
         public P13N()
         {
@@ -747,7 +747,7 @@ namespace CalvoTor
             this.Content = value;
         }
 
-        public P13N(string key, string value, CalvoTor.Config.TypeOfDelimiters delimiter)
+        public P13N(string key, string value, Config.TypeOfDelimiters delimiter)
         {
             Clear();
             this.FieldName = key;
@@ -767,7 +767,7 @@ namespace CalvoTor
             get { return _content; }
         }
 
-        public CalvoTor.Config.TypeOfDelimiters Delimiter
+        public Config.TypeOfDelimiters Delimiter
         {
             set { _delimiter = value; }
             get { return _delimiter; }
@@ -787,7 +787,7 @@ namespace CalvoTor
         {
             FieldName = "";
             Content = "";
-            Delimiter = CalvoTor.Config.TypeOfDelimiters.DEFAULT;
+            Delimiter = Config.TypeOfDelimiters.DEFAULT;
         }
     }
 }

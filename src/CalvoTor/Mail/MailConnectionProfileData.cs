@@ -178,7 +178,7 @@ namespace CalvoTor.Mail {
         /// profile is left emptied.
         /// </summary>
         public bool SetData(Config CurrentDirSyncConfig) {
-            if (CurrentDirSyncConfig.EMailFeedback.Type == Config.EMailFeedbackTypeEnum.DRAVOTEC)
+            if (CurrentDirSyncConfig.EMailFeedback.Type == Config.MailFeedback.FeedbackType.DRAVOTEC)
                 return false;
 
             int credentialIndex = CurrentDirSyncConfig.FindCredential(CurrentDirSyncConfig.EMailFeedback.CredentialName);
