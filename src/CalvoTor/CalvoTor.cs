@@ -61,6 +61,7 @@ namespace CalvoTor
 
         private static void Main(string[] args)
         {
+            AppDomain.CurrentDomain.UnhandledException += AppDomainExceptionHandler;
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]
             {
