@@ -2517,6 +2517,7 @@ namespace CalvoTor
                 switch (ConvType)
                 {
                     case Config.Conversion.ConversionType.NORMALIZE_PLUS:
+                    case Config.Conversion.ConversionType.NORMALIZE_CCC_PLUS:
                         if (newNum.Length >= 2 && newNum.Substring(0, 2) == "00")
                         {
                             newNum = "+" + newNum.Substring(2);
@@ -2944,8 +2945,8 @@ namespace CalvoTor
                     }
                 }
 
-                // When all retries fail the response stays null and an empty string is returned,
-                // which the caller counts as success.
+                // When all retries fail the response stays null, and the failure is marked like the
+                // others, so the caller does not count it as an upload.
                 if (response != null)
                 {
                     StreamReader srResponse = new StreamReader(response.GetResponseStream());
@@ -2953,6 +2954,10 @@ namespace CalvoTor
 
                     response.Close();
                     CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "Upload: [DATA-LENGTH|" + DataToPost.Length.ToString("#,##0").Trim() + "] [CONTENT-TYPE|" + request.ContentType + "]", Logger.LogLevel.DEBUG, Logger.LogType.FILELOG);
+                }
+                else
+                {
+                    serverResponse = "[ERROR-UPLOAD] {no response}";
                 }
                 return serverResponse;
             }

@@ -217,8 +217,9 @@ namespace CalvoTor
         /// <summary>
         /// Reloads the file, then writes it back after every call. Returns true, and resets the
         /// entry to the new value with Count 1 and the time now, when the fingerprint changed
-        /// (trimmed, case-insensitive) or the period ran out. A new key is stored as not expired.
-        /// An unchanged key inside the period only increments Count.
+        /// (trimmed, case-insensitive) or the period ran out. A new key is stored and counts as
+        /// expired, so the first sync is uploaded. An unchanged key inside the period only
+        /// increments Count.
         /// </summary>
         public bool CheckFingerprintExpired(string key, string fingerprint, string period)
         {
@@ -237,7 +238,6 @@ namespace CalvoTor
                 // filled further down.
                 Array.Resize(ref _logEntries, _logEntries.Length + 1);
                 entry.Index = _logEntries.Length - 1;
-                expired = false;
             }
             else
             {

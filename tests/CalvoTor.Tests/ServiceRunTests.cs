@@ -16,7 +16,7 @@ namespace CalvoTor.Tests
         [Fact]
         public void ManagedMailListIsWrittenUploadedAndFingerprinted()
         {
-            using (SyncRun run = SyncRun.Start(SyncRun.Sync("ManagedMail", "MANAGEDMAIL", SyncRun.AddressMapping)))
+            using (SyncRun run = SyncRun.Start(SyncRun.Lists(("ManagedMail", "MANAGEDMAIL", SyncRun.AddressMapping, ""))))
             {
                 Assert.True(run.WaitFor(() => run.Log.Contains("Data stored to file") && run.Mails.Length > 0), run.Log);
                 byte[] file = File.ReadAllBytes(Path.Combine(run.DataPath, "ManagedMail.txt"));

@@ -16,11 +16,11 @@ namespace CalvoTor.Tests
         public static readonly string StandIns = Environment.GetEnvironmentVariable("CALVOTOR_STANDINS")
             ?? throw new InvalidOperationException("Run the tests through tests/run.sh, which starts the stand-ins.");
 
-        // {0} is the data path, {1} the test's own sections
+        // DATAPATH stands for the run's data path, {1} for the test's own sections
         public const string Template = @"<?xml version=""1.0"" encoding=""utf-8""?>
 <Config>
   <Information CustomerName=""Test"" CustomerNumber=""10001"" />
-  <Options ConfigFileType=""CalvoTor"" ConfigFileVersion=""2.5"" UseApplicationDataPath=""false"" CustomDataPath=""{0}"" ApplicationLogLevel=""DEBUG"" EventLogLevel=""NONE"" />
+  <Options ConfigFileType=""CalvoTor"" ConfigFileVersion=""2.5"" UseApplicationDataPath=""false"" CustomDataPath=""DATAPATH"" ApplicationLogLevel=""DEBUG"" EventLogLevel=""NONE"" />
   <EMailFeedback Type=""BOTH"" ToAddress=""admin@example.com"" FromAddress=""calvotor@example.com"" CredentialName=""SMTP"" />
   <Servers>
     <Server Name=""AD"" ServerAddress=""127.0.0.1:13389/dc=example,dc=com"" CredentialName=""LDAP"" />
@@ -29,9 +29,11 @@ namespace CalvoTor.Tests
     <Credential Name=""LDAP"" UserId=""cn=admin,dc=example,dc=com"" Password=""secret"" />
     <Credential Name=""Upload"" UserId=""customer"" Password=""secret"" ServerAddress=""http://127.0.0.1:18081/"" />
     <Credential Name=""SMTP"" ServerAddress=""127.0.0.1"" Port=""12525"" />
+    <!--CREDENTIALS-->
   </Credentials>
   <DirectoryRequests>
     <DirectoryRequest Name=""All"" SearchFilter=""(|(objectClass=user)(objectClass=group))"" />
+    <DirectoryRequest Name=""Users"" SearchFilter=""(objectClass=user)"" />
   </DirectoryRequests>
   <Intervals>
     <Interval Name=""Now"" Type=""MINUTE"" Value=""60"" InitialTime=""00:00"" />
@@ -39,44 +41,64 @@ namespace CalvoTor.Tests
   {1}
 </Config>";
 
-        public const string AddressMapping = @"
-        <FieldMapping Name=""Primary"" Active=""true"" Type=""PRIMARYADDRESS"" ContentType=""FIELDCONTENT"" DataSourceFieldName=""mail"" />
-        <FieldMapping Name=""Alias"" Active=""true"" Type=""ALIASADDRESS"" ContentType=""FIELDCONTENT_SMTP_LC"" DataSourceFieldName=""proxyAddresses"" />";
+        public static readonly string AddressMapping = Field("PRIMARYADDRESS", "mail") + Field("ALIASADDRESS", "proxyAddresses", "FIELDCONTENT_SMTP_LC");
 
         private readonly Thread thread;
+        private readonly string[] earlier;
         public readonly string DataPath;
         public readonly string ConfigFile;
 
         private SyncRun(string config)
         {
-            foreach (string old in new[] { "store", "mail/new" }.Select(d => Path.Combine(StandIns, d)).Where(Directory.Exists))
-            {
-                Directory.Delete(old, true);
-                Directory.CreateDirectory(old);
-            }
+            earlier = Files("store").Concat(Files("mail")).ToArray();
             DataPath = Path.Combine(Path.GetTempPath(), "calvotor-run-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
             ConfigFile = Path.Combine(DataPath, "CalvoTorConfig.xml");
-            File.WriteAllText(ConfigFile, string.Format(config, DataPath));
+            File.WriteAllText(ConfigFile, config.Replace("DATAPATH", DataPath));
             CalvoTor.ConfigFileName = ConfigFile;
             thread = new Thread(new DirSync().Run);
             thread.Start();
         }
 
         /// <summary>
-        /// Starts a run whose config is the template with the given sections; edit may change the
-        /// whole text before it is written.
+        /// Starts a run whose config is the template with the given sections and further
+        /// credentials; edit may change the whole text before it is written. DATAPATH stands for
+        /// the run's data path.
         /// </summary>
-        public static SyncRun Start(string sections, Func<string, string> edit = null)
+        public static SyncRun Start(string sections, Func<string, string> edit = null, string credentials = "")
         {
-            string config = Template.Replace("{1}", sections.Replace("{", "{{").Replace("}", "}}"));
+            string config = Template.Replace("{1}", sections).Replace("<!--CREDENTIALS-->", credentials);
             return new SyncRun(edit == null ? config : edit(config));
         }
 
-        public static string Sync(string name, string type, string mapping, string attributes = "")
+        /// <summary>
+        /// SyncConfigs and Mappings for lists of the given names, types, field mappings and further
+        /// SyncConfig attributes, which replace the defaults (NAME.txt, credential Upload, request
+        /// All, interval Now). A comment NAME inside each SyncConfig can be replaced by children.
+        /// </summary>
+        public static string Lists(params (string Name, string Type, string Mapping, string Attributes)[] lists)
         {
-            return string.Format(@"<SyncConfigs><SyncConfig Name=""{0}"" Active=""true"" SyncType=""{1}"" CustomerNumber=""10001"" CredentialName=""Upload"" ServerName=""AD"" DirectoryRequestName=""All"" MappingName=""{0}"" WriteToFileName=""{0}.txt"" IntervalName=""Now"" {3} /></SyncConfigs>
-<Mappings><Mapping Name=""{0}"" SyncType=""{1}""><FieldMappings>{2}</FieldMappings></Mapping></Mappings>", name, type, mapping, attributes);
+            string syncs = "", mappings = "";
+            foreach (var list in lists)
+            {
+                string attributes = list.Attributes;
+                foreach (string pair in new[] { "CustomerNumber=\"10001\"", "CredentialName=\"Upload\"", "ServerName=\"AD\"", "DirectoryRequestName=\"All\"",
+                    "MappingName=\"" + list.Name + "\"", "WriteToFileName=\"" + list.Name + ".txt\"", "IntervalName=\"Now\"" })
+                {
+                    if (!attributes.Contains(pair.Substring(0, pair.IndexOf('=') + 1)))
+                    {
+                        attributes += " " + pair;
+                    }
+                }
+                syncs += string.Format(@"<SyncConfig Name=""{0}"" Active=""true"" SyncType=""{1}"" {2}><!--{0}--></SyncConfig>", list.Name, list.Type, attributes);
+                mappings += string.Format(@"<Mapping Name=""{0}"" SyncType=""{1}""><FieldMappings>{2}</FieldMappings></Mapping>", list.Name, list.Type, list.Mapping);
+            }
+            return "<SyncConfigs>" + syncs + "</SyncConfigs><Mappings>" + mappings + "</Mappings>";
+        }
+
+        public static string Field(string type, string source, string content = "FIELDCONTENT", string attributes = "")
+        {
+            return string.Format(@"<FieldMapping Name=""{0}{1}"" Active=""true"" Type=""{0}"" ContentType=""{2}"" DataSourceFieldName=""{1}"" {3} />", type, source, content, attributes);
         }
 
         public bool WaitFor(Func<bool> done, int seconds = 30)
@@ -97,20 +119,16 @@ namespace CalvoTor.Tests
 
         public string Output(string name) { return ReadShared(Path.Combine(DataPath, name)); }
 
-        public string[] Uploads(string type)
+        // what the stand-ins stored since this run started
+        private string[] Files(string folder)
         {
-            string folder = Path.Combine(StandIns, "store", type);
-            return Directory.Exists(folder) ? Directory.GetFiles(folder).OrderBy(f => f).ToArray() : new string[0];
+            folder = Path.Combine(StandIns, folder);
+            return Directory.Exists(folder) ? Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Except(earlier ?? new string[0]).OrderBy(f => f).ToArray() : new string[0];
         }
 
-        public string[] Mails
-        {
-            get
-            {
-                string folder = Path.Combine(StandIns, "mail", "new");
-                return Directory.Exists(folder) ? Directory.GetFiles(folder).Select(ReadShared).ToArray() : new string[0];
-            }
-        }
+        public string[] Uploads(string type) { return Files(Path.Combine("store", type)); }
+
+        public string[] Mails { get { return Files(Path.Combine("mail", "new")).Select(ReadShared).ToArray(); } }
 
         private static string ReadShared(string path)
         {
@@ -118,16 +136,34 @@ namespace CalvoTor.Tests
             {
                 return "";
             }
-            using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            for (int attempt = 0; ; attempt++)
             {
-                return reader.ReadToEnd();
+                try
+                {
+                    using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    {
+                        return reader.ReadToEnd();
+                    }
+                }
+                catch (IOException) when (attempt < 20)
+                {
+                    // the service is writing it just now
+                    Thread.Sleep(50);
+                }
             }
         }
 
         public void Dispose()
         {
+            // Mono may not end a thread that is aborted inside an HTTP or SMTP call: let the pass
+            // finish, until the log stays the same for half a second
+            for (int i = 0, last = -1; i < 10 && Log.Length != last; i++)
+            {
+                last = Log.Length;
+                Thread.Sleep(500);
+            }
             thread.Abort();
-            thread.Join();
+            thread.Join(10000);
         }
     }
 }
