@@ -5,7 +5,7 @@ set -u
 top=$(cd "$(dirname "$0")/.." && pwd)
 export CALVOTOR_STANDINS=$(mktemp -d /tmp/calvotor-test.XXXXXX)
 bash "$top/stubs/standins.sh" start "$CALVOTOR_STANDINS" 13389 18081 12525 || exit 1
-MONO_IOMAP=all dotnet test "$top/tests/CalvoTor.Tests" "$@"
+MONO_IOMAP=all MONO_EVENTLOG_TYPE="local:$CALVOTOR_STANDINS/eventlog" dotnet test "$top/tests/CalvoTor.Tests" "$@"
 status=$?
 bash "$top/stubs/standins.sh" stop "$CALVOTOR_STANDINS"
 exit $status

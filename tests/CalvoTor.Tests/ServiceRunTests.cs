@@ -28,6 +28,9 @@ namespace CalvoTor.Tests
                 Assert.Equal(file, File.ReadAllBytes(run.Uploads("rmx").Single()));
                 Assert.Contains("[FINGERPRINT:" + Md5(file) + "]", run.Log);
                 Assert.Contains("Subject: Dravotec DirSync Report", run.Mails.Single());
+                Assert.DoesNotContain("dave@example.com", text);
+                run.Dispose();
+                Assert.Contains("\tDEBUG\tRequest ServiceControlManager: STOP", run.Log);
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -8,8 +9,8 @@ using System.Threading;
 namespace CalvoTor.Tests
 {
     /// <summary>
-    /// Runs DirSync.Run on a thread, as OnStart does, with a config of its own against the
-    /// stand-ins that tests/run.sh starts (LDAP 13389, upload 18081, SMTP 12525).
+    /// Starts the service's OnStart with a config of its own against the stand-ins that
+    /// tests/run.sh starts (LDAP 13389, upload 18081, SMTP 12525), and ends it with OnStop.
     /// </summary>
     internal sealed class SyncRun : IDisposable
     {
@@ -43,32 +44,37 @@ namespace CalvoTor.Tests
 
         public static readonly string AddressMapping = Field("PRIMARYADDRESS", "mail") + Field("ALIASADDRESS", "proxyAddresses", "FIELDCONTENT_SMTP_LC");
 
-        private readonly Thread thread;
+        private readonly CalvoTor service;
         private readonly string[] earlier;
         public readonly string DataPath;
         public readonly string ConfigFile;
 
-        private SyncRun(string config)
+        private SyncRun(string config, string configFile)
         {
-            earlier = Files("store").Concat(Files("mail")).ToArray();
+            earlier = Files("store").Concat(Files("mail")).Concat(Files("eventlog")).ToArray();
             DataPath = Path.Combine(Path.GetTempPath(), "calvotor-run-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(DataPath);
-            ConfigFile = Path.Combine(DataPath, "CalvoTorConfig.xml");
+            ConfigFile = configFile ?? Path.Combine(DataPath, "CalvoTorConfig.xml");
             File.WriteAllText(ConfigFile, config.Replace("DATAPATH", DataPath));
-            CalvoTor.ConfigFileName = ConfigFile;
-            thread = new Thread(new DirSync().Run);
-            thread.Start();
+            // OnStart takes the config from its first parameter and starts the sync and watch threads
+            service = new CalvoTor();
+            Call("OnStart", new object[] { new[] { ConfigFile } });
+        }
+
+        private object Call(string method, object[] parameters)
+        {
+            return typeof(CalvoTor).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, parameters);
         }
 
         /// <summary>
         /// Starts a run whose config is the template with the given sections and further
         /// credentials; edit may change the whole text before it is written. DATAPATH stands for
-        /// the run's data path.
+        /// the run's data path, where the config is written unless another file is given.
         /// </summary>
-        public static SyncRun Start(string sections, Func<string, string> edit = null, string credentials = "")
+        public static SyncRun Start(string sections, Func<string, string> edit = null, string credentials = "", string configFile = null)
         {
             string config = Template.Replace("{1}", sections).Replace("<!--CREDENTIALS-->", credentials);
-            return new SyncRun(edit == null ? config : edit(config));
+            return new SyncRun(edit == null ? config : edit(config), configFile);
         }
 
         /// <summary>
@@ -130,6 +136,8 @@ namespace CalvoTor.Tests
 
         public string[] Mails { get { return Files(Path.Combine("mail", "new")).Select(ReadShared).ToArray(); } }
 
+        public string Events { get { return string.Concat(Files("eventlog").Select(ReadShared)); } }
+
         private static string ReadShared(string path)
         {
             if (!File.Exists(path))
@@ -155,6 +163,11 @@ namespace CalvoTor.Tests
 
         public void Dispose()
         {
+            Thread sync = (Thread)typeof(CalvoTor).GetField("SyncThread", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+            if (sync == null)
+            {
+                return;
+            }
             // Mono may not end a thread that is aborted inside an HTTP or SMTP call: let the pass
             // finish, until the log stays the same for half a second
             for (int i = 0, last = -1; i < 10 && Log.Length != last; i++)
@@ -162,8 +175,8 @@ namespace CalvoTor.Tests
                 last = Log.Length;
                 Thread.Sleep(500);
             }
-            thread.Abort();
-            thread.Join(10000);
+            Call("OnStop", null);
+            sync.Join(10000);
         }
     }
 }
