@@ -123,7 +123,7 @@ namespace CalvoTor.Tests
                 Assert.Contains("Upload-Response: {[ERROR-UPLOAD] {The remote server returned an error: (401) Unauthorized.}}", run.Log);
                 Assert.Contains("Upload-Response: {[ERROR-UPLOAD] {no response}}", run.Log);
                 Assert.Equal(2, Regex.Matches(run.Log, "\tWARN\tNo Data uploaded\\.").Count);
-                Assert.Equal(1, Regex.Matches(run.Log, " ActiveDirectoryEntries read\\.").Count);
+                Assert.Single(Regex.Matches(run.Log, " ActiveDirectoryEntries read\\."));
             }
         }
 
