@@ -70,9 +70,9 @@ namespace CalvoTor.Tests
                     File.WriteAllText(other, config);
                     File.Delete(run.ConfigFile);
                     Assert.True(run.WaitFor(() => run.Log.Contains("Config File deleted: " + run.ConfigFile)), run.Log);
-                    // Mono's watcher reports a rename as a deletion and a creation
+                    // Mono's watcher may report a rename as a deletion and a creation, or as a rename
                     File.Move(other, run.ConfigFile);
-                    Assert.True(run.WaitFor(() => run.Log.Contains("Config File created: " + run.ConfigFile)), run.Log);
+                    Assert.True(run.WaitFor(() => run.Log.Contains("Config File created: " + run.ConfigFile) || run.Log.Contains("Config File renamed: " + run.ConfigFile)), run.Log);
                 }
                 finally
                 {
