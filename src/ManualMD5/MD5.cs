@@ -75,11 +75,7 @@ namespace ManualMD5
             {
                 for (int j = 0; j < 16; j++)
                 {
-                    X[j] = BitConverter.ToUInt32(message, block + j * 4);
-                    if (!BitConverter.IsLittleEndian)
-                    {
-                        X[j] = (X[j] >> 24) | ((X[j] >> 8) & 0xff00) | ((X[j] << 8) & 0xff0000) | (X[j] << 24);
-                    }
+                    X[j] = (uint)(message[block + j * 4] | message[block + j * 4 + 1] << 8 | message[block + j * 4 + 2] << 16 | message[block + j * 4 + 3] << 24);
                 }
 
                 uint A = a0, B = b0, C = c0, D = d0;
