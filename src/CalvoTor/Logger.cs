@@ -141,9 +141,8 @@ namespace CalvoTor
 
         public void SetData(LogLevel AppLogLevel, LogLevel EvtLogLevel, int LogRotationInDays)
         {
-            // LogFileName already has [DATE] replaced. The stored name is therefore fixed to
-            // today's date and no longer changes daily.
-            SetData(AppLogLevel, EvtLogLevel, LogRotationInDays, this.LogFileName);
+            // The stored name keeps its [DATE] placeholder, so the file still changes daily.
+            SetData(AppLogLevel, EvtLogLevel, LogRotationInDays, this.logFileName);
 		}// SetData
 
 		public void SetData(LogLevel AppLogLevel, LogLevel EvtLogLevel, int LogRotationInDays, string FileName)
@@ -271,19 +270,24 @@ namespace CalvoTor
 
         public bool WriteToFile(string LogContent)
         {
-            if (!Directory.Exists(LogFilePath))
+            // The sync thread and the file watcher's handlers log at the same time. The file takes
+            // one writer at a time, so a second writer would fail and its line would be lost.
+            lock (syncRoot)
             {
-                Directory.CreateDirectory(LogFilePath);
+                if (!Directory.Exists(LogFilePath))
+                {
+                    Directory.CreateDirectory(LogFilePath);
+                }
+                // When the dated name differs from the last file written, the old file gets a closing
+                // line and the new one an opening line, before the entry itself.
+                if (!string.IsNullOrWhiteSpace(Logger.lastWrittenLogFile) && Logger.lastWrittenLogFile != this.LogFileName)
+                {
+                    DorneVex.FileTools.AppendStringToFile(Logger.lastWrittenLogFile, DateTime.Now.ToString("yyyyMMdd HHmmss") + separator + LogLevel.INFO.ToString() + separator + "LogFile closed.");
+                    DorneVex.FileTools.AppendStringToFile(this.LogFileName, DateTime.Now.ToString("yyyyMMdd HHmmss") + separator + LogLevel.INFO.ToString() + separator + "New LogFile opened.");
+                };
+                Logger.lastWrittenLogFile = this.LogFileName;
+                return DorneVex.FileTools.AppendStringToFile(this.LogFileName, LogContent);
             }
-            // When the dated name differs from the last file written, the old file gets a closing
-            // line and the new one an opening line, before the entry itself.
-            if (!string.IsNullOrWhiteSpace(Logger.lastWrittenLogFile) && Logger.lastWrittenLogFile != this.LogFileName)
-            {
-                DorneVex.FileTools.AppendStringToFile(Logger.lastWrittenLogFile, DateTime.Now.ToString("yyyyMMdd HHmmss") + separator + LogLevel.INFO.ToString() + separator + "LogFile closed.");
-                DorneVex.FileTools.AppendStringToFile(this.LogFileName, DateTime.Now.ToString("yyyyMMdd HHmmss") + separator + LogLevel.INFO.ToString() + separator + "New LogFile opened.");
-            };
-            Logger.lastWrittenLogFile = this.LogFileName;
-            return DorneVex.FileTools.AppendStringToFile(this.LogFileName, LogContent);
         }//LogToFile
 
         public bool WriteSkippedEntriesToFile(string LogContent)

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Threading;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -138,26 +140,20 @@ namespace CalvoTor.Tests
 
         public string Events { get { return string.Concat(Files("eventlog").Select(ReadShared)); } }
 
-        private static string ReadShared(string path)
+        internal static string ReadShared(string path)
         {
             if (!File.Exists(path))
             {
                 return "";
             }
-            for (int attempt = 0; ; attempt++)
+            // Mono makes the service's appends fail while this process holds the file open, even
+            // when shared; cat takes no part in that check
+            ProcessStartInfo cat = new ProcessStartInfo("cat", "\"" + path + "\"") { RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8 };
+            using (Process reader = Process.Start(cat))
             {
-                try
-                {
-                    using (StreamReader reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                    {
-                        return reader.ReadToEnd();
-                    }
-                }
-                catch (IOException) when (attempt < 20)
-                {
-                    // the service is writing it just now
-                    Thread.Sleep(50);
-                }
+                string text = reader.StandardOutput.ReadToEnd();
+                reader.WaitForExit();
+                return text;
             }
         }
 
