@@ -118,9 +118,7 @@ namespace CalvoTor
             {
                 if (File.Exists(args[0].Trim()))
                 {
-                    // The untrimmed argument is stored here, while the existence check above used
-                    // the trimmed value.
-                    ConfigFileName = args[0];
+                    ConfigFileName = args[0].Trim();
                 }
                 else if (File.Exists(ApplicationRootPath + @"\" + args[0].Trim()))
                 {

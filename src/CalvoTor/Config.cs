@@ -233,9 +233,8 @@ namespace CalvoTor
             // search starts after that quote, so that the next quote found is the closing one.
             int iEndVersion = fileContent.IndexOf("\"", iStartVersion + 19);
             // For ConfigFileVersion="2.5" this cuts out the text 2.5. If no closing quote follows,
-            // IndexOf gives -1 and the length passed to Substring is negative, so Substring
-            // throws.
-            string sFileVersion = fileContent.Substring(iStartVersion + 19, iEndVersion - iStartVersion - 19);
+            // the version counts as empty.
+            string sFileVersion = iEndVersion < 0 ? "" : fileContent.Substring(iStartVersion + 19, iEndVersion - iStartVersion - 19);
             if (string.IsNullOrEmpty(sFileVersion))
             {
                 cResult.SetMessage(XMLFileCheckResult.CheckResult.EmptyVersion);
@@ -243,9 +242,14 @@ namespace CalvoTor
             }
 
             // The en-US culture makes the dot the decimal separator whatever the machine locale
-            // is, so "2.5" always reads as 2.5. Text that is not a number throws FormatException
-            // here.
-            cResult.Version = Convert.ToDecimal(sFileVersion, new CultureInfo("en-US"));
+            // is, so "2.5" always reads as 2.5. Text that is not a number counts as no version.
+            decimal version;
+            if (!decimal.TryParse(sFileVersion, NumberStyles.Number, new CultureInfo("en-US"), out version))
+            {
+                cResult.SetMessage(XMLFileCheckResult.CheckResult.NoVersion);
+                return cResult;
+            }
+            cResult.Version = version;
             cResult.SetMessage(XMLFileCheckResult.CheckResult.OK);
             return cResult;
         }
@@ -418,11 +422,11 @@ namespace CalvoTor
                 // The stored password is kept encrypted in the file and is decrypted only here,
                 // when the network credential is built.
                 proxyObj.Credentials = new NetworkCredential(currentProxy.UserId, EncryptionHelper.DecryptString(currentProxy.Password));
-                // UseDefaultCredentials is applied only when a user id is also set. Without a user
-                // id the proxy gets no credentials at all.
-                if (currentProxy.UseDefaultCredentials)
-                    proxyObj.UseDefaultCredentials = true;
             }
+            // UseDefaultCredentials applies only without a user id, so that it does not replace
+            // the explicit credentials.
+            else if (currentProxy.UseDefaultCredentials)
+                proxyObj.UseDefaultCredentials = true;
             return proxyObj;
         }
 
@@ -1552,21 +1556,21 @@ namespace CalvoTor
                 switch (Part)
                 {
                     case (TimePart.HOURS):
+                        // An empty or non-numeric part, as from a missing InitialTime, gives 0.
                         if (splitTime.Length > 0)
                         {
-                            retTimePart = Convert.ToInt32(splitTime[0]);
+                            int.TryParse(splitTime[0], out retTimePart);
                         }
-                        // 24 is still accepted, but any hour above 24 becomes 0. Note that "24:00"
-                        // then yields hour 24, which the date string built in IsExpired has to
-                        // cope with.
-                        if (retTimePart > 24)
+                        // Any hour above 23 becomes 0, so "24:00" reads as 00:00 and the date
+                        // string built in IsExpired stays valid.
+                        if (retTimePart > 23)
                             retTimePart = 0;
                         break;
                     case (TimePart.MINUTES):
                         // A time without a colon, such as "13", gives 0 minutes.
                         if (splitTime.Length > 1)
                         {
-                            retTimePart = Convert.ToInt32(splitTime[1]);
+                            int.TryParse(splitTime[1], out retTimePart);
                         }
                         // Minutes above 59 become 0, so "13:75" reads as 13:00.
                         if (retTimePart > 59)

@@ -563,7 +563,7 @@ namespace CalvoTor
 
         /// <summary>
         /// Copies the group's configured value into the field chosen by group.Type; an empty value
-        /// changes nothing. A RESOLUTION value that is not an enum name makes Enum.Parse throw.
+        /// changes nothing, and neither does a RESOLUTION value that is not an enum name.
         /// </summary>
         private static DravotecActiveDirectoryItem SetGroupFieldValue(DravotecActiveDirectoryItem DirectoryItem, Config.Group group)
         {
@@ -593,7 +593,11 @@ namespace CalvoTor
                     break;
 
                 case Config.FieldMapping.FieldType.RESOLUTION:
-                    DirectoryItem.Resolution = (DravotecActiveDirectoryItem.FaxDocumentResolution)Enum.Parse(typeof(DravotecActiveDirectoryItem.FaxDocumentResolution), group.Value);
+                    DravotecActiveDirectoryItem.FaxDocumentResolution resolution;
+                    if (Enum.TryParse(group.Value, out resolution))
+                    {
+                        DirectoryItem.Resolution = resolution;
+                    }
                     break;
 
                 case Config.FieldMapping.FieldType.BLACKLIST:
@@ -893,24 +897,28 @@ namespace CalvoTor
                 {
                     CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "Invalid Operation: " + Environment.NewLine +
                         "{" + Environment.NewLine + x.ToString() + Environment.NewLine + "}", Logger.LogLevel.WARN, Logger.LogType.BOTH);
+                    directoryEntry?.Close();
                     return false;
                 }
                 catch (System.NotSupportedException x)
                 {
                     CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "Not supported Exception: " + Environment.NewLine +
                         "{" + Environment.NewLine + x.ToString() + Environment.NewLine + "}", Logger.LogLevel.WARN, Logger.LogType.BOTH);
+                    directoryEntry?.Close();
                     return false;
                 }
                 catch (System.ArgumentException x)
                 {
                     CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "Wrong Arguments: " + Environment.NewLine +
                         "{" + Environment.NewLine + x.ToString() + Environment.NewLine + "}", Logger.LogLevel.WARN, Logger.LogType.BOTH);
+                    directoryEntry?.Close();
                     return false;
                 }
                 catch (Exception x)
                 {
                     CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "Can't read ActiveDirectory: " + Environment.NewLine +
                         "{" + Environment.NewLine + x.ToString() + Environment.NewLine + "}", Logger.LogLevel.WARN, Logger.LogType.BOTH);
+                    directoryEntry?.Close();
                     return false;
                 }
 
@@ -1081,6 +1089,8 @@ namespace CalvoTor
                     {
                         CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, string.Format("Inner-Exception during analysing directory objects: {0} {1} {0}{3}{0} {2}", Environment.NewLine, "{", "}", ex.InnerException.Message), Logger.LogLevel.ERROR, Logger.LogType.FILELOG);
                     }
+                    searchResult.Dispose();
+                    directoryEntry?.Close();
                     return false;
                 }
                 #endregion
@@ -2197,7 +2207,7 @@ namespace CalvoTor
 
                 string OriginalString = Builder.Substring(Pos, EndPos - Pos + 1);
                 string SearchString = Builder.Substring(Pos + 1, EndPos - Pos - 1);
-                if (IndexPos > -1)
+                if (IndexPos > -1 && IndexPos < EndPos)
                 {
                     SearchString = Builder.Substring(Pos + 1, IndexPos - Pos - 1);
                 }
@@ -2903,8 +2913,8 @@ namespace CalvoTor
 
             try
             {
-                // The body is written once before the retry loop; a retry uses the same request
-                // object again.
+                // The body is written once before the retry loop; a failed request cannot be sent
+                // again, so each retry sends a new one with the same settings and body.
                 using (Stream postData = request.GetRequestStream())
                 {
                     postData.Write(DataToPost, 0, DataToPost.Length);
@@ -2918,6 +2928,22 @@ namespace CalvoTor
                 {
                     try
                     {
+                        if (retryCount < Credential.Retries)
+                        {
+                            HttpWebRequest spentRequest = request;
+                            request = (HttpWebRequest)WebRequest.Create(URL);
+                            request.ServerCertificateValidationCallback = spentRequest.ServerCertificateValidationCallback;
+                            request.ProtocolVersion = spentRequest.ProtocolVersion;
+                            request.Headers.Add("Authorization", spentRequest.Headers["Authorization"]);
+                            request.Method = spentRequest.Method;
+                            request.ContentType = spentRequest.ContentType;
+                            request.Proxy = spentRequest.Proxy;
+                            request.KeepAlive = false;
+                            using (Stream postData = request.GetRequestStream())
+                            {
+                                postData.Write(DataToPost, 0, DataToPost.Length);
+                            }
+                        }
                         response = request.GetResponse();
                         break;
                     }
@@ -3793,7 +3819,14 @@ namespace CalvoTor
             {
                 if (!Directory.Exists(CalvoTor.CustomDataPath))
                 {
-                    Directory.CreateDirectory(CalvoTor.CustomDataPath);
+                    try
+                    {
+                        Directory.CreateDirectory(CalvoTor.CustomDataPath);
+                    }
+                    catch (Exception)
+                    {
+                        // a path that cannot be created is cleared below
+                    }
                 }
 
                 if (!Directory.Exists(CalvoTor.CustomDataPath))

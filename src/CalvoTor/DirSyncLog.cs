@@ -185,10 +185,12 @@ namespace CalvoTor
             try
             {
                 System.Xml.Serialization.XmlSerializer xmlser = new System.Xml.Serialization.XmlSerializer(typeof(DirSyncLog));
-                System.Xml.XmlTextWriter writer = new System.Xml.XmlTextWriter(filename, System.Text.Encoding.Unicode);
-                xmlser.Serialize(writer, log);
-                writer.Flush();
-                writer.Close();
+                using (System.Xml.XmlTextWriter writer = new System.Xml.XmlTextWriter(filename, System.Text.Encoding.Unicode))
+                {
+                    xmlser.Serialize(writer, log);
+                    writer.Flush();
+                    writer.Close();
+                }
                 return true;
             }
             catch

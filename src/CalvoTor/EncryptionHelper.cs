@@ -36,8 +36,7 @@ namespace CalvoTor
         {
             try
             {
-                cipherText = cipherText.Replace(" ", "+");
-                byte[] encrypted = Convert.FromBase64String(cipherText);
+                byte[] encrypted = Convert.FromBase64String(cipherText.Replace(" ", "+"));
                 using (var ms = new MemoryStream())
                 {
                     using (var cs = new CryptoStream(ms, aesEncryptor.CreateDecryptor(), CryptoStreamMode.Write))

@@ -11,7 +11,7 @@ namespace CalvoTor
 		private string _iniFilePath;
 
 		[DllImport("kernel32")]// WritePrivateProfileString
-		private static extern long WritePrivateProfileString(string section, string key, string val, string filePath);
+		private static extern int WritePrivateProfileString(string section, string key, string val, string filePath);
 
 		[DllImport("kernel32")]// GetPrivateProfileString
 		private static extern int GetPrivateProfileString(string section, string key, string def, StringBuilder retVal,

@@ -36,15 +36,19 @@ namespace CalvoTor
             try
             {
                 // This blocks the calling thread for good. The handlers run on thread-pool
-                // threads. The loop ends only through an exception, which is swallowed, and events
-                // are then switched off.
+                // threads. The loop ends only through an exception, which is swallowed, or an
+                // abort at stop; either way events are then switched off and the watcher released.
                 while (true)
                 {
                     watcher.WaitForChanged(WatcherChangeTypes.All);
                 }
             }
             catch { }
-            watcher.EnableRaisingEvents = false;
+            finally
+            {
+                watcher.EnableRaisingEvents = false;
+                watcher.Dispose();
+            }
         }
 
 
@@ -59,15 +63,16 @@ namespace CalvoTor
             if (CalvoTor.DirSyncLogger == null) return;
 
 
-            // e.FullPath is the new name. Renaming something to the config name is logged, but
-            // renaming the config file away is not. The comparison ignores case and needs Filename
-            // as a full path.
+            // e.FullPath is the new name. Renaming something to the config name is logged and
+            // requests a re-read, but renaming the config file away is not. The comparison ignores
+            // case and needs Filename as a full path.
             if (e.FullPath.ToLower() == DirSync.DirSyncConfig.Filename.ToLower())
             {
                 CalvoTor.DirSyncLogger.LogIt(null,
                     string.Format("Config File renamed: {0}", e.FullPath),
                     Logger.LogLevel.FATAL,
                     Logger.LogType.FILELOG);
+                CalvoTor.ForceConfigReRead = true;
             }
         }
 
@@ -108,6 +113,7 @@ namespace CalvoTor
                     string.Format("Config File created: {0}", e.FullPath),
                     Logger.LogLevel.INFO,
                     Logger.LogType.FILELOG);
+                CalvoTor.ForceConfigReRead = true;
             }
         }
 

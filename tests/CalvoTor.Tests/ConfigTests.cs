@@ -47,5 +47,46 @@ namespace CalvoTor.Tests
             Assert.False(config.Read(WriteTemp("<Config><Options ApplicationLogLevel=\"LOUD\"/></Config>")));
             Assert.Null(config.ReadingTimeStamp);
         }
+
+        [Fact]
+        public void IntervalsWithoutOrAtTheEndOfADayStartAtMidnight()
+        {
+            // no InitialTime, and "24:00", both read as 00:00, so a first run is due at once
+            foreach (string initialTime in new[] { "", "24:00" })
+            {
+                Config.Interval interval = new Config.Interval();
+                interval.Type = Config.Interval.IntervalType.DAY;
+                interval.Value = 1;
+                interval.InitialTime = initialTime;
+                Assert.Equal(0, interval.Hours);
+                Assert.True(interval.IsExpired(null));
+            }
+        }
+
+        [Fact]
+        public void ProxiesTakeTheirOwnUserOrTheDefaultCredentials()
+        {
+            Config config = new Config();
+            config.Credentials = new[] { new Config.Credential(), new Config.Credential() };
+            foreach (Config.Credential proxy in config.Credentials)
+            {
+                proxy.ServerAddress = "127.0.0.1";
+                proxy.Port = 3128;
+                proxy.UseDefaultCredentials = true;
+            }
+            config.Credentials[0].Name = "User";
+            config.Credentials[0].UserId = "proxyuser";
+            config.Credentials[0].Password = "proxy secret";
+            config.Credentials[1].Name = "Default";
+
+            System.Net.WebProxy user = config.GetProxy("User");
+            Assert.Equal("127.0.0.1:3128", user.Address.Authority);
+            Assert.False(user.UseDefaultCredentials);
+            System.Net.NetworkCredential credential = (System.Net.NetworkCredential)user.Credentials;
+            Assert.Equal("proxyuser", credential.UserName);
+            // a plain password is handed on as it stands
+            Assert.Equal("proxy secret", credential.Password);
+            Assert.True(config.GetProxy("Default").UseDefaultCredentials);
+        }
     }
 }

@@ -17,7 +17,8 @@ namespace CalvoTor.Tests
                 + "<FilterTables><FilterTable Name=\"Trailing\" DefaultPermission=\"ALLOW\"><Filters>"
                 + "<Filter Permission=\"DENY\" Method=\"CONTAINS\" DirectoryAttribute=\"department\" Pattern=\"External\" /></Filters></FilterTable></FilterTables>"
                 + "<GroupTables><GroupTable Name=\"Groups\" DefaultPermission=\"ALLOW\"><Groups>"
-                + "<Group GroupDN=\"CN=Sales,OU=Users,DC=example,DC=com\" RecursiveGroupLookup=\"false\" Permission=\"DENY\" />"
+                // a resolution that is no such value is ignored
+                + "<Group GroupDN=\"CN=Sales,OU=Users,DC=example,DC=com\" RecursiveGroupLookup=\"false\" Permission=\"DENY\" FieldType=\"RESOLUTION\" FieldValue=\"BOGUS\" />"
                 + "<Group GroupDN=\"CN=Sales,OU=Users,DC=example,DC=com\" RecursiveGroupLookup=\"true\" Permission=\"ALLOW\" FieldType=\"PROFILE\" FieldValue=\"Sales\" />"
                 + "</Groups></GroupTable></GroupTables>"
                 + "<AdditionalOptions><AdditionalOptionSet Name=\"Dups\" RedundancyCheck=\"false\" DuplicateMailAddressesAllowed=\"true\" /></AdditionalOptions>";
@@ -59,7 +60,8 @@ namespace CalvoTor.Tests
                     + Field("P13N", "telephoneNumber", "FIELDCONTENT", "FieldName=\"phone\" ConversionName=\"Phone\"")
                     + Field("P13N", "mail", "FIELDCONTENT", "FieldName=\"name\" ConversionName=\"Local\"")
                     + Field("P13N", "mobile", "FIELDCONTENT", "FieldName=\"mobile\" DefaultValue=\"other\" ConversionName=\"Country\"")
-                    + Field("UCFG", "description", "FIELDBUILDER", "FieldName=\"cc\" Builder=\"[cc=]\" DefaultValue=\"0000\" ConversionName=\"Cut\""),
+                    + Field("UCFG", "description", "FIELDBUILDER", "FieldName=\"cc\" Builder=\"[cc=]\" DefaultValue=\"0000\" ConversionName=\"Cut\"")
+                    + Field("UCFG", "description", "FIELDBUILDER", "FieldName=\"both\" Builder=\"[cc=]/[cc=|-1]\""),
                     "CollectStatisticalInformation=\"true\""),
                 ("Params", "MAIL2FAX", Field("PRIMARYADDRESS", "mail") + Field("CSID", "proxyAddresses", "FIELDCONTENT_PARAM_FM", "Builder=\"smtp:\"")
                     + Field("DEFAULTCOUNTRYCODE", "proxyAddresses", "FIELDCONTENT_PARAM_LM", "Builder=\"smtp:\""), ""))
@@ -82,8 +84,8 @@ namespace CalvoTor.Tests
                     Assert.Contains("10001|example.com\tP13N:\talice.smith@example.com\t{\"phone\":\"+49301234100\",\"name\":\"Alice.Smith\",\"mobile\":\"DE\"}\n", list);
                     Assert.Contains("10001|example.com\tP13N:\tbob.jones@example.com\t{\"phone\":\"0301234101\",\"name\":\"bob.jones\",\"mobile\":\"other\"}\n", list);
                     Assert.Contains("10001|example.org\tP13N:\tasmith@example.org\t{\"phone\":\"+49301234100\",", list);
-                    Assert.Contains("10001|example.com\tUCFG:\talice.smith@example.com\t{\"cc\":\"47\"}\n", list);
-                    Assert.Contains("10001|example.com\tUCFG:\tcarol.white@example.com\t{\"cc\":\"00\"}\n", list);
+                    Assert.Contains("10001|example.com\tUCFG:\talice.smith@example.com\t{\"cc\":\"47\",\"both\":\"4711/4711\"}\n", list);
+                    Assert.Contains("10001|example.com\tUCFG:\tcarol.white@example.com\t{\"cc\":\"00\",\"both\":\"\"}\n", list);
                     // the custom pattern rejects the group addresses, so the groups drop out
                     Assert.DoesNotContain("sales@", list);
                     Assert.DoesNotContain("team@", list);
@@ -122,6 +124,8 @@ namespace CalvoTor.Tests
                 Assert.Contains("\"POST /?type=rmx HTTP/1.0\" 200", File.ReadAllText(Path.Combine(StandIns, "upload.log")));
                 Assert.Contains("Upload-Response: {[ERROR-UPLOAD] {The remote server returned an error: (401) Unauthorized.}}", run.Log);
                 Assert.Contains("Upload-Response: {[ERROR-UPLOAD] {no response}}", run.Log);
+                // the retry is sent again, not only counted
+                Assert.Equal(2, Regex.Matches(File.ReadAllText(Path.Combine(StandIns, "upload.log")), "\"POST /missing/\\?type=rmx HTTP/1.1\" 404").Count);
                 Assert.Equal(2, Regex.Matches(run.Log, "\tWARN\tNo Data uploaded\\.").Count);
                 Assert.Single(Regex.Matches(run.Log, " ActiveDirectoryEntries read\\."));
             }

@@ -109,6 +109,32 @@ namespace CalvoTor.Tests
         }
 
         [Fact]
+        public void ADataPathThatCannotBeCreatedFallsBackToTheApplicationFolder()
+        {
+            string file = Path.GetTempFileName();
+            string list = Path.Combine(CalvoTor.ApplicationRootPath, "Fallback.txt");
+            string log = Path.Combine(CalvoTor.ApplicationRootPath, "Logs", "log_" + DateTime.Now.ToString("yyyyMMdd") + ".txt");
+            Func<string, string> underAFile = config => config.Replace("CustomDataPath=\"DATAPATH\"", "CustomDataPath=\"" + file + "/data\"");
+            try
+            {
+                using (SyncRun run = Start(Lists(("Fallback", "MANAGEDMAIL", AddressMapping, "")), underAFile))
+                {
+                    Assert.True(run.WaitFor(() => ReadShared(log).Contains("Data stored to file: Fallback.txt")));
+                    Assert.True(File.Exists(list));
+                }
+            }
+            finally
+            {
+                File.Delete(list);
+                Directory.Delete(Path.Combine(CalvoTor.ApplicationRootPath, "Logs"), true);
+                if (Directory.Exists(Path.Combine(CalvoTor.ApplicationRootPath, "Archive")))
+                {
+                    Directory.Delete(Path.Combine(CalvoTor.ApplicationRootPath, "Archive"), true);
+                }
+            }
+        }
+
+        [Fact]
         public void EncryptedPasswordsAreDecryptedForTheBindAndTheUpload()
         {
             new Config();
