@@ -34,8 +34,8 @@ namespace CalvoTor.Mail
             private MXRecord[] mxRecords;
 
             /// <summary>
-            /// Maps each sort key to an index into the array that GetMXRecords returns. That array
-            /// must be the one stored in MXRecords, or the indices point at the wrong records.
+            /// Maps each sort key to an index into the array that GetMXRecords returns and stores
+            /// in MXRecords.
             /// </summary>
             SortedList<string, int> SortedMXRecords = new SortedList<string, int>();
 
@@ -87,6 +87,7 @@ namespace CalvoTor.Mail
                     }
                 }
 
+                this.MXRecords = result;
                 return result;
             }
 
@@ -201,8 +202,9 @@ namespace CalvoTor.Mail
         #region InhouseMethods
         public static DNS.MXRecord[] GetMXRecordsByDomain(string MailDomain)
         {
-            // Only plain domain names are passed on to the lookup
-            if (MailDomain != null && MailDomain.Any(ch => !(char.IsLetterOrDigit(ch) || ch == '.' || ch == '-' || ch == '_')))
+            // Only plain domain names are passed on to the lookup; without one nslookup would wait
+            // for interactive input
+            if (string.IsNullOrEmpty(MailDomain) || MailDomain.Any(ch => !(char.IsLetterOrDigit(ch) || ch == '.' || ch == '-' || ch == '_')))
             {
                 return new DNS.MXRecord[0];
             }
@@ -234,6 +236,8 @@ namespace CalvoTor.Mail
                     resultList.Add(mxRecord);
                 }
             }
+            lookup.WaitForExit();
+            lookup.Dispose();
             return resultList.ToArray();
         }
         #endregion

@@ -267,6 +267,7 @@ namespace CalvoTor.Mail
             this.ToAddresses = new List<MailAddressData>();
             this.CcAddresses = new List<MailAddressData>();
             this.BccAddresses = new List<MailAddressData>();
+            this.TempFileNameHTML = "";
         }
         #endregion
 
@@ -353,8 +354,12 @@ namespace CalvoTor.Mail
 
                 for (int i = 0; i < this.DocumentsToAttach.Count; i++)
                 {
-                    // CreateAttachment returns null for a missing file.
-                    mail.Attachments.Add(this.CreateAttachment(this.DocumentsToAttach[i]));
+                    // CreateAttachment returns null for a missing file, which is skipped.
+                    Attachment attachment = this.CreateAttachment(this.DocumentsToAttach[i]);
+                    if (attachment != null)
+                    {
+                        mail.Attachments.Add(attachment);
+                    }
                 }
 
                 SmtpClient mailS = new SmtpClient(this.SendMailServer.MailServer);
@@ -386,9 +391,17 @@ namespace CalvoTor.Mail
                     }
                 }
                 
-                mailS.Send(mail);
-                // The message is disposed only when sending succeeds.
-                mail.Dispose();
+                try
+                {
+                    mailS.Send(mail);
+                }
+                finally
+                {
+                    // The message, its attachment files and the client are released whether or
+                    // not sending succeeds.
+                    mail.Dispose();
+                    mailS.Dispose();
+                }
             }
             catch (SmtpException se)
             {
