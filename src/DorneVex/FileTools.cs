@@ -86,8 +86,11 @@ namespace DorneVex
                 case EncodingType.Unicode:
                 case EncodingType.UnicodeNoBOM:
                 case EncodingType.UTF16LittleEndian:
-                case EncodingType.UTF32BigEndian:
                     str = Encoding.Unicode;
+                    break;
+
+                case EncodingType.UTF32BigEndian:
+                    str = new UTF32Encoding(true, true);
                     break;
 
                 case EncodingType.UTF8:
