@@ -132,13 +132,13 @@ namespace CalvoTor
             // XmlSerializer builds the full object graph, including nested arrays, and each
             // section starts from the defaults its constructor sets through Clear.
             XmlSerializer xmlSer = new XmlSerializer(typeof(Config));
-            XmlTextReader xmlTextRed = new XmlTextReader(FileName);
+            XmlTextReader xmlTextReader = new XmlTextReader(FileName);
             try
             {
-                Config cfg = (Config)xmlSer.Deserialize(xmlTextRed);
+                Config cfg = (Config)xmlSer.Deserialize(xmlTextReader);
                 // The file name is not part of the XML, so it is set by hand before the copy.
                 cfg.Filename = FileName;
-                xmlTextRed.Close();
+                xmlTextReader.Close();
 
                 // Copy into this object only after deserializing has fully succeeded. A failed
                 // read therefore leaves the previous sections in place.
@@ -159,8 +159,8 @@ namespace CalvoTor
                 xmlSer = null;
                 // The reader is closed on the error path as well, so that the file is not left
                 // open.
-                xmlTextRed.Close();
-                xmlTextRed = null;
+                xmlTextReader.Close();
+                xmlTextReader = null;
                 return false;
             }
         }

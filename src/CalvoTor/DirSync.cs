@@ -21,14 +21,14 @@ namespace CalvoTor
         public static string CustomEMailValidationRegexPattern;
         private static Config.SyncConfig baseSyncConfig;
         private static string serverSslCertSha1Fingerprint;
-        private static string outSeparator1 = "|";
-        private static string outSeparator2 = "\t";
-        private static string outSeparator3 = ";";
-        private static string outSeparator4 = ":";
-        private static string outSeparator5 = ",";
+        private static string pipeSeparator = "|";
+        private static string tabSeparator = "\t";
+        private static string semicolonSeparator = ";";
+        private static string colonSeparator = ":";
+        private static string commaSeparator = ",";
         private static string defaultValidITUCodes = "+93,0|+355,0|+213,0|+376,0|+244,0|+54,0|+7,0|+297,0|+247,0|+61,0|+43,0|+994,0|+973,0|+880,0|+375,0|+32,0|+501,0|+229,0|+975,0|+591,0|+387,0|+267,0|+55,0|+673,0|+359,0|+226,0|+257,0|+855,0|+237,0|+1,0|+238,0|+236,0|+235,0|+56,0|+86,0|+57,0|+269,0|+242,0|+243,0|+682,0|+506,0|+225,0|+385,0|+53,0|+357,0|+420,0|+45,0|+253,0|+593,0|+20,0|+503,0|+240,0|+291,0|+372,0|+251,0|+298,0|+500,0|+679,0|+358,0|+33,0|+594,0|+689,0|+241,0|+220,0|+49,0|+233,0|+350,0|+44,0|+30,0|+299,0|+590,0|+502,0|+224,0|+245,0|+592,0|+509,0|+504,0|+852,0|+36,0|+354,0|+91,0|+62,0|+98,0|+964,0|+353,0|+972,0|+39,1|+81,0|+962,0|+7,0|+254,0|+686,0|+850,0|+82,0|+965,0|+996,0|+856,0|+371,0|+961,0|+266,0|+231,0|+218,0|+423,0|+370,0|+352,0|+853,0|+389,0|+261,0|+265,0|+60,0|+960,0|+223,0|+356,0|+692,0|+596,0|+222,0|+230,0|+269,0|+52,0|+691,0|+373,0|+377,0|+976,0|+382,0|+212,0|+258,0|+95,0|+264,0|+674,0|+977,0|+31,0|+599,0|+687,0|+64,0|+505,0|+227,0|+234,0|+683,0|+47,0|+968,0|+92,0|+680,0|+970,0|+507,0|+675,0|+595,0|+51,0|+63,0|+48,0|+351,0|+1,0|+974,0|+262,0|+40,0|+7,0|+250,0|+290,0|+508,0|+685,0|+378,0|+239,0|+966,0|+221,0|+381,0|+248,0|+232,0|+65,0|+421,0|+386,0|+677,0|+252,0|+27,0|+34,0|+94,0|+249,0|+597,0|+268,0|+46,0|+41,0|+963,0|+886,0|+992,0|+255,0|+66,0|+670,0|+228,0|+690,0|+676,0|+216,0|+90,0|+993,0|+688,0|+256,0|+380,0|+971,0|+44,0|+1,0|+598,0|+998,0|+678,0|+379,0|+58,0|+84,0|+681,0|+967,0|+260,0|+263,0|+34,0|+34,0";
         private static SortedList<string, bool> validITUCodes = new SortedList<string, bool>();
-        private static Config.TypeOfDelimiters jasonStringDelimiter = Config.TypeOfDelimiters.CURLYBRACKETS;
+        private static Config.TypeOfDelimiters jsonStringDelimiter = Config.TypeOfDelimiters.CURLYBRACKETS;
         private static string defaultSingleDelimiter = CommonFunctions.GetDelimiters(Config.TypeOfDelimiters.DOUBLEQUOTES);
         private static Encoding streamEncoding = new UTF8Encoding(false);
         private static DateTime? LastFileDeletion = null;
@@ -179,7 +179,7 @@ namespace CalvoTor
                     {
                         // Default separator for the non-MANAGEDMAIL types; each case below
                         // replaces it with the configured separator when one is set.
-                        string separator = outSeparator3;
+                        string separator = semicolonSeparator;
                         // Initialised for every type so the checks on HasErrors below are valid
                         // when the sync type is not FAXINBOUND.
                         FunctionResult faxInboundResult = new FunctionResult();
@@ -194,32 +194,32 @@ namespace CalvoTor
                                 // Order matters: GetMapFileEntries uses index 0 after the customer
                                 // number, 1 between fields, 2 between JSON key and value and 3
                                 // between JSON pairs.
-                                string[] separators = new string[] { outSeparator1, outSeparator2, outSeparator4, outSeparator5 };
+                                string[] separators = new string[] { pipeSeparator, tabSeparator, colonSeparator, commaSeparator };
                                 uploadLines = GetMapFileEntries(baseSyncConfig, ref syncEntries, domains, separators, baseSyncConfig.CustomerNumber, baseSyncConfig.EOFMarker);
                                 break;
 
                             case Config.SyncConfig.DirSyncType.MAIL2SMS:
                                 CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "Mail2SMS: Creating Datastream", Logger.LogLevel.INFO, Logger.LogType.FILELOG);
-                                separator = string.IsNullOrWhiteSpace(baseSyncConfig.Separator) ? outSeparator5 : baseSyncConfig.Separator;
+                                separator = string.IsNullOrWhiteSpace(baseSyncConfig.Separator) ? commaSeparator : baseSyncConfig.Separator;
                                 uploadLines = GetMail2SMSEntries(baseSyncConfig, ref syncEntries, separator, baseSyncConfig.EOFMarker);
                                 break;
 
                             case Config.SyncConfig.DirSyncType.MAIL2FAX:
                                 CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "Mail2Fax: Creating Datastream", Logger.LogLevel.INFO, Logger.LogType.FILELOG);
-                                separator = string.IsNullOrWhiteSpace(baseSyncConfig.Separator) ? outSeparator5 : baseSyncConfig.Separator;
+                                separator = string.IsNullOrWhiteSpace(baseSyncConfig.Separator) ? commaSeparator : baseSyncConfig.Separator;
                                 uploadLines = GetMail2FaxEntries(baseSyncConfig, ref syncEntries, separator, baseSyncConfig.EOFMarker, p13nIndex);
                                 break;
 
                             case Config.SyncConfig.DirSyncType.FAXINBOUND:
                                 CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "FaxInbound: Creating Datastream", Logger.LogLevel.INFO, Logger.LogType.FILELOG);
-                                separator = string.IsNullOrWhiteSpace(baseSyncConfig.Separator) ? outSeparator5 : baseSyncConfig.Separator;
+                                separator = string.IsNullOrWhiteSpace(baseSyncConfig.Separator) ? commaSeparator : baseSyncConfig.Separator;
                                 faxInboundResult = GetFaxInboundEntries(baseSyncConfig, ref syncEntries, separator, baseSyncConfig);
                                 uploadLines = faxInboundResult.ResultList;
                                 break;
 
                             case Config.SyncConfig.DirSyncType.USERMAILREF:
                                 CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, "UserMailReferenceDump: Creating Datastream", Logger.LogLevel.INFO, Logger.LogType.FILELOG);
-                                separator = string.IsNullOrWhiteSpace(baseSyncConfig.Separator) ? outSeparator2 : baseSyncConfig.Separator;
+                                separator = string.IsNullOrWhiteSpace(baseSyncConfig.Separator) ? tabSeparator : baseSyncConfig.Separator;
                                 uploadLines = GetUserMailRefEntries(baseSyncConfig, ref syncEntries, separator, baseSyncConfig.CustomerNumber);
                                 break;
 
@@ -1000,8 +1000,8 @@ namespace CalvoTor
                                 }
                             }
 
-                            ResultPropertyValueCollection objectClassesColection = searchResultItem.Properties["objectClass"];
-                            activeDirectoryItem.GetObjectClasses(objectClassesColection);
+                            ResultPropertyValueCollection objectClassesCollection = searchResultItem.Properties["objectClass"];
+                            activeDirectoryItem.GetObjectClasses(objectClassesCollection);
                             // The object classes are read only for items that pass the trailing
                             // filter.
                             activeDirectoryItem.IsGroup = activeDirectoryItem.ObjectClasses.Contains("group") || activeDirectoryItem.ObjectClasses.Contains("dominoGroup");
@@ -1974,10 +1974,10 @@ namespace CalvoTor
             #endregion
 
             #region TrailingFilter
-            int currentRequetsIndex = DirSyncConfig.FindDirectoryRequest(ConfigObject.DirectoryRequestName);
-            if (currentRequetsIndex >= 0)
+            int currentRequestIndex = DirSyncConfig.FindDirectoryRequest(ConfigObject.DirectoryRequestName);
+            if (currentRequestIndex >= 0)
             {
-                int filterIndex = DirSyncConfig.FindFilterTable(DirSyncConfig.DirectoryRequests[currentRequetsIndex].TrailingFilterName);
+                int filterIndex = DirSyncConfig.FindFilterTable(DirSyncConfig.DirectoryRequests[currentRequestIndex].TrailingFilterName);
                 if (filterIndex >= 0)
                 {
                     for (int i = 0; i < DirSyncConfig.FilterTables[filterIndex].Filters.Length; i++)
@@ -2623,7 +2623,7 @@ namespace CalvoTor
             FunctionResult Result = new FunctionResult();
             if (string.IsNullOrWhiteSpace(Separator))
             {
-                Separator = outSeparator5;
+                Separator = commaSeparator;
             }
 
             Result.ResultString = Item.MailAddress.Trim();
@@ -2886,8 +2886,8 @@ namespace CalvoTor
             // Basic authentication: "user:password" as ASCII, then Base64.
             string userInfo = Credential.UserId + ":" + EncryptionHelper.DecryptString(Credential.Password);
             ASCIIEncoding asciiEncoder = new ASCIIEncoding();
-            byte[] byte1 = asciiEncoder.GetBytes(userInfo);
-            request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(byte1));
+            byte[] userInfoBytes = asciiEncoder.GetBytes(userInfo);
+            request.Headers.Add("Authorization", "Basic " + Convert.ToBase64String(userInfoBytes));
             request.Method = "POST";
 
             switch (Credential.Compression)
@@ -3211,7 +3211,7 @@ namespace CalvoTor
             DirSyncInfo = new DirSyncInformation(CurrentConfig.CustomerNumber, URLServiceType.rmx);
 
             ArrayList Result = new ArrayList();
-            SortedList<string, int> AdressSorter = new SortedList<string, int>();
+            SortedList<string, int> AddressSorter = new SortedList<string, int>();
             SortedList<string, int> ProfileSorter = new SortedList<string, int>();
 
             for (int i = 0; i < ActiveDirectoryUserEntries.Count; i++)
@@ -3229,7 +3229,7 @@ namespace CalvoTor
 
                     if (!ActiveDirectoryItem.IsDeactivated)
                     {
-                        ActiveDirectoryItem.AddMeasures(AdressSorter);
+                        ActiveDirectoryItem.AddMeasures(AddressSorter);
 
                         DirSyncInfo.Statistics.NumberOfValidEMailAddresses++;
                         DirSyncInfo.Statistics.CountCostCenter(ActiveDirectoryItem.BillingCode);
@@ -3261,7 +3261,7 @@ namespace CalvoTor
                                     personalisation = personalisation + Separators[3];
                                 }
 
-                                personalisation = personalisation + BuildJasonKeyValuePair((P13N)ActiveDirectoryItem.Personalisation[i1], Separators[2]);
+                                personalisation = personalisation + BuildJsonKeyValuePair((P13N)ActiveDirectoryItem.Personalisation[i1], Separators[2]);
                             }
                         }
                         if (ActiveDirectoryItem.UserConfiguration != null)
@@ -3279,7 +3279,7 @@ namespace CalvoTor
                                 {
                                     configuration = configuration + Separators[3];
                                 }
-                                configuration = configuration + BuildJasonKeyValuePair((P13N)ActiveDirectoryItem.UserConfiguration[i2], Separators[2]);
+                                configuration = configuration + BuildJsonKeyValuePair((P13N)ActiveDirectoryItem.UserConfiguration[i2], Separators[2]);
                             }
                         }
 
@@ -3320,8 +3320,8 @@ namespace CalvoTor
                         if (personalisation.Length > 0)
                         {
                             Result.Add(CustomerNumber + Separators[0] + ActiveDirectoryItem.Domain + Separators[1] + "P13N:" + Separators[1] + ActiveDirectoryItem.MailAddress + Separators[1]
-                                + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, jasonStringDelimiter)
-                                + personalisation + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, jasonStringDelimiter));
+                                + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, jsonStringDelimiter)
+                                + personalisation + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, jsonStringDelimiter));
                         }
                         #endregion
 
@@ -3329,8 +3329,8 @@ namespace CalvoTor
                         if (configuration.Length > 0)
                         {
                             Result.Add(CustomerNumber + Separators[0] + ActiveDirectoryItem.Domain + Separators[1] + "UCFG:" + Separators[1] + ActiveDirectoryItem.MailAddress + Separators[1]
-                                + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, jasonStringDelimiter)
-                                + configuration + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, jasonStringDelimiter));
+                                + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, jsonStringDelimiter)
+                                + configuration + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, jsonStringDelimiter));
                         }
                         #endregion
 
@@ -3366,15 +3366,15 @@ namespace CalvoTor
                                         CurrentDomain + Separators[1] +
                                         "P13N:" + Separators[1] +
                                         AliasAddress + Separators[1] +
-                                        CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, jasonStringDelimiter) +
-                                        personalisation + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, jasonStringDelimiter));
+                                        CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, jsonStringDelimiter) +
+                                        personalisation + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, jsonStringDelimiter));
                                 }
 
                                 if (configuration.Length > 0)
                                 {
                                     Result.Add(CustomerNumber + Separators[0] + CurrentDomain + Separators[1] + "UCFG:" + Separators[1] + AliasAddress + Separators[1] +
-                                        CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, jasonStringDelimiter) +
-                                        configuration + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, jasonStringDelimiter));
+                                        CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, jsonStringDelimiter) +
+                                        configuration + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, jsonStringDelimiter));
                                 }
                             }
                         }
@@ -3418,9 +3418,9 @@ namespace CalvoTor
             CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, strLog, Logger.LogLevel.INFO, Logger.LogType.FILELOG);
 
             strLog = "AD-STATISTICS: ";
-            for (int i = 0; i < AdressSorter.Count; i++)
+            for (int i = 0; i < AddressSorter.Count; i++)
             {
-                strLog = strLog + AdressSorter.Keys[i] + "[" + AdressSorter.Values[i] + "] ";
+                strLog = strLog + AddressSorter.Keys[i] + "[" + AddressSorter.Values[i] + "] ";
             }
             CalvoTor.DirSyncLogger.LogIt(DirSyncConfig, strLog, Logger.LogLevel.INFO, Logger.LogType.FILELOG);
 
@@ -3645,7 +3645,7 @@ namespace CalvoTor
             Result.ResultList.Add(BuildHeader(new string[] { "block-name", "recipients", "user-number", "extension", "profile", "billing-code", "document-format", "fax-id",
                                                                        "language", "active", "comment" }, Separator, defaultSingleDelimiter));
 
-            string Result2 = "";
+            string strResult = "";
             for (int i = 0; i < ActiveDirectoryUserEntries.Count; i++)
             {
                 DravotecActiveDirectoryItem ActiveDirectoryItem = ActiveDirectoryUserEntries[i];
@@ -3665,22 +3665,22 @@ namespace CalvoTor
 
                 // Overhead is 4 bytes per address for the length limit; the recipients always use
                 // a comma, not the line separator.
-                FunctionResult RecipientResult = ConcatenateAddresses(ActiveDirectoryItem, CurrentServiceConfig.FaxInboundSettings, 4, outSeparator5);
+                FunctionResult RecipientResult = ConcatenateAddresses(ActiveDirectoryItem, CurrentServiceConfig.FaxInboundSettings, 4, commaSeparator);
                 if (ActiveDirectoryItem.BlockName.Trim().Length > 0)
                 {
-                    Result2 = BuildOutField(ActiveDirectoryItem.BlockName, defaultSingleDelimiter) + Separator;
-                    Result2 = Result2 + BuildOutField(RecipientResult.ResultString, defaultSingleDelimiter) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.UserNumber, defaultSingleDelimiter) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.Extension, defaultSingleDelimiter) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.ProfileName, defaultSingleDelimiter) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.BillingCode, defaultSingleDelimiter) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.DocumentFormat, defaultSingleDelimiter, OutputFieldHandling.EnumToString) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.SMSOrFaxCSID, defaultSingleDelimiter) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.Language, defaultSingleDelimiter) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.Active, defaultSingleDelimiter, OutputFieldHandling.EnumToString) + Separator;
-                    Result2 = Result2 + BuildOutField(ActiveDirectoryItem.Comment, defaultSingleDelimiter);
+                    strResult = BuildOutField(ActiveDirectoryItem.BlockName, defaultSingleDelimiter) + Separator;
+                    strResult = strResult + BuildOutField(RecipientResult.ResultString, defaultSingleDelimiter) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.UserNumber, defaultSingleDelimiter) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.Extension, defaultSingleDelimiter) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.ProfileName, defaultSingleDelimiter) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.BillingCode, defaultSingleDelimiter) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.DocumentFormat, defaultSingleDelimiter, OutputFieldHandling.EnumToString) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.SMSOrFaxCSID, defaultSingleDelimiter) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.Language, defaultSingleDelimiter) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.Active, defaultSingleDelimiter, OutputFieldHandling.EnumToString) + Separator;
+                    strResult = strResult + BuildOutField(ActiveDirectoryItem.Comment, defaultSingleDelimiter);
 
-                    Result.ResultList.Add(Result2);
+                    Result.ResultList.Add(strResult);
                 }
 
                 if (ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks != null)
@@ -3691,18 +3691,18 @@ namespace CalvoTor
                         {
                             if (ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].BlockName.Trim().Length > 0)
                             {
-                                Result2 = BuildOutField(ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].BlockName, defaultSingleDelimiter) + Separator;
-                                Result2 = Result2 + BuildOutField(RecipientResult.ResultString, defaultSingleDelimiter) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].UserNumber, defaultSingleDelimiter) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].Extension, defaultSingleDelimiter) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.ProfileName, defaultSingleDelimiter) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.BillingCode, defaultSingleDelimiter) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.DocumentFormat, defaultSingleDelimiter, OutputFieldHandling.EnumToString) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].CSID, defaultSingleDelimiter) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.Language, defaultSingleDelimiter) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.Active, defaultSingleDelimiter, OutputFieldHandling.EnumToString) + Separator;
-                                Result2 = Result2 + BuildOutField(ActiveDirectoryItem.Comment, defaultSingleDelimiter);
-                                Result.ResultList.Add(Result2);
+                                strResult = BuildOutField(ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].BlockName, defaultSingleDelimiter) + Separator;
+                                strResult = strResult + BuildOutField(RecipientResult.ResultString, defaultSingleDelimiter) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].UserNumber, defaultSingleDelimiter) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].Extension, defaultSingleDelimiter) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.ProfileName, defaultSingleDelimiter) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.BillingCode, defaultSingleDelimiter) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.DocumentFormat, defaultSingleDelimiter, OutputFieldHandling.EnumToString) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.AdditionalFaxInboundNumberBlocks.Values[i1].CSID, defaultSingleDelimiter) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.Language, defaultSingleDelimiter) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.Active, defaultSingleDelimiter, OutputFieldHandling.EnumToString) + Separator;
+                                strResult = strResult + BuildOutField(ActiveDirectoryItem.Comment, defaultSingleDelimiter);
+                                Result.ResultList.Add(strResult);
                             }
                         }
                     }
@@ -3777,7 +3777,7 @@ namespace CalvoTor
             }
         }
 
-        private static string BuildJasonKeyValuePair(P13N item, string separator)
+        private static string BuildJsonKeyValuePair(P13N item, string separator)
         {
             return CommonFunctions.GetDelimiters(CommonFunctions.Alignment.LEFT, Config.TypeOfDelimiters.DOUBLEQUOTES) + item.FieldName + CommonFunctions.GetDelimiters(CommonFunctions.Alignment.RIGHT, Config.TypeOfDelimiters.DOUBLEQUOTES)
                                 + separator
@@ -3852,9 +3852,9 @@ namespace CalvoTor
             DataStream.CopyTo(ms);
             byte[] dataBytes = ms.ToArray();
 
-            MD5 hash5 = new MD5();
-            hash5.Value = dataBytes;
-            string fingerPrint = hash5.FingerPrint;
+            MD5 md5 = new MD5();
+            md5.Value = dataBytes;
+            string fingerPrint = md5.FingerPrint;
             return fingerPrint.Replace("-", "").ToLower();
         }
 

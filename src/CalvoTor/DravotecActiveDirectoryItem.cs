@@ -416,7 +416,7 @@ namespace CalvoTor
             set { suppressFirstStatusMail = value; }
         }
 
-        #region Funcions
+        #region Functions
 
         /// <summary>
         /// Releases nothing and only resets the fields, so it can be called repeatedly and the item

@@ -117,12 +117,12 @@ namespace CalvoTor.Mail
             mailtosend.Subject = Subject;
             mailtosend.BodyText = Body;
 
-            bool maillResult = mailtosend.Send();
+            bool mailResult = mailtosend.Send();
 
             // CalvoTor.DirSyncLogger must be set by this point, or this throws.
             CalvoTor.DirSyncLogger.LogIt(
                             CurrentDirSyncConfig,
-                            "Outbound e-mail relayed on host: " + mailtosend.SendMailServer.MailServer + "  -  Successful: " + maillResult.ToString(),
+                            "Outbound e-mail relayed on host: " + mailtosend.SendMailServer.MailServer + "  -  Successful: " + mailResult.ToString(),
                             Logger.LogLevel.DEBUG, 
                             Logger.LogType.FILELOG);
         }

@@ -29,7 +29,7 @@ namespace CalvoTor.Mail
         private MailAddressData alternateFrom;
         private MailTools.FromPreSelector fromPreSelection;
         private MailTools.FromSelector fromSelection;
-        private MailAddressData replayToAddress;
+        private MailAddressData replyToAddress;
         private MailAddressData senderAddress;
         private List<MailAddressData> toAddresses;
         private List<MailAddressData> ccAddresses;
@@ -113,15 +113,15 @@ namespace CalvoTor.Mail
             }
         }
 
-        internal MailAddressData ReplayToAddress
+        internal MailAddressData ReplyToAddress
         {
             get
             {
-                return replayToAddress;
+                return replyToAddress;
             }
             set
             {
-                replayToAddress = value;
+                replyToAddress = value;
             }
         }
 
@@ -239,7 +239,7 @@ namespace CalvoTor.Mail
             this.AlternateFrom.Clear();
             this.FromPreSelection = MailTools.FromPreSelector.PrivateMailNotAllowed;
             this.FromSelection = MailTools.FromSelector.unselected;
-            this.ReplayToAddress.Clear();
+            this.ReplyToAddress.Clear();
             this.SenderAddress.Clear();
             this.DocumentsToAttach.Clear();
             this.ToAddresses.Clear();
@@ -261,7 +261,7 @@ namespace CalvoTor.Mail
             this.AlternateFrom = new MailAddressData();
             this.FromPreSelection = MailTools.FromPreSelector.PrivateMailNotAllowed;
             this.FromSelection = MailTools.FromSelector.FromAddress;
-            this.ReplayToAddress = new MailAddressData();
+            this.ReplyToAddress = new MailAddressData();
             this.SenderAddress = new MailAddressData();
             this.DocumentsToAttach = new List<string>();
             this.ToAddresses = new List<MailAddressData>();
@@ -320,9 +320,9 @@ namespace CalvoTor.Mail
                 }
 
                 // Reply-To and Sender are added only when their address is not blank.
-                if (ReplayToAddress.Address.Trim().Length > 0)
+                if (ReplyToAddress.Address.Trim().Length > 0)
                 {
-                    mail.ReplyToList.Add(new MailAddress(this.ReplayToAddress.Address, this.ReplayToAddress.DisplayName)); ;
+                    mail.ReplyToList.Add(new MailAddress(this.ReplyToAddress.Address, this.ReplyToAddress.DisplayName)); ;
                 }
 
                 if (SenderAddress.Address.Trim().Length > 0)
@@ -362,28 +362,28 @@ namespace CalvoTor.Mail
                     }
                 }
 
-                SmtpClient mailS = new SmtpClient(this.SendMailServer.MailServer);
+                SmtpClient smtpClient = new SmtpClient(this.SendMailServer.MailServer);
                 // A port of 0 or less keeps SmtpClient's default port.
                 if (this.SendMailServer.Port > 0)
                 {
-                    mailS.Port = this.SendMailServer.Port;
+                    smtpClient.Port = this.SendMailServer.Port;
                 }
                 
-                mailS.DeliveryMethod = SmtpDeliveryMethod.Network;
+                smtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                 
-                mailS.UseDefaultCredentials = SendMailServer.UseDefaultCredentials;
+                smtpClient.UseDefaultCredentials = SendMailServer.UseDefaultCredentials;
                 
                 // Login, decrypted password, SSL and the delivery-response header are applied only
                 // when default credentials are off. With default credentials on, EnableSsl stays
                 // false.
-                if (!mailS.UseDefaultCredentials)
+                if (!smtpClient.UseDefaultCredentials)
                 {
                     NetworkCredential networkCreds = new NetworkCredential(this.SendMailServer.Login, EncryptionHelper.DecryptString(this.SendMailServer.Password));
                     
-                    mailS.Credentials = networkCreds;
-                    mailS.EnableSsl = this.SendMailServer.EnableSSL;
+                    smtpClient.Credentials = networkCreds;
+                    smtpClient.EnableSsl = this.SendMailServer.EnableSSL;
                     
-                    mailS.UseDefaultCredentials = SendMailServer.UseDefaultCredentials;
+                    smtpClient.UseDefaultCredentials = SendMailServer.UseDefaultCredentials;
                     
                     if (this.SendMailServer.ServerWithDeliveryResponse)
                     {
@@ -393,14 +393,14 @@ namespace CalvoTor.Mail
                 
                 try
                 {
-                    mailS.Send(mail);
+                    smtpClient.Send(mail);
                 }
                 finally
                 {
                     // The message, its attachment files and the client are released whether or
                     // not sending succeeds.
                     mail.Dispose();
-                    mailS.Dispose();
+                    smtpClient.Dispose();
                 }
             }
             catch (SmtpException se)
