@@ -160,8 +160,7 @@ namespace CalvoTor
         }// Write()
         public bool Write(string FileName)
         {
-            DirSyncLog rdlog = new DirSyncLog();
-            rdlog = this.Set();
+            DirSyncLog rdlog = this.Set();
             return Write(FileName, rdlog);
         }
         public bool Write(DirSyncLog log)

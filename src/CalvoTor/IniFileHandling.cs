@@ -34,7 +34,7 @@ namespace CalvoTor
 		public string ReadValue(string section, string key)
 		{
 			StringBuilder temp = new StringBuilder(255);
-			int value = GetPrivateProfileString(section, key, "", temp, 255, _iniFilePath);
+			GetPrivateProfileString(section, key, "", temp, 255, _iniFilePath);
 			return temp.ToString();
 		}// ReadValue
 	}

@@ -180,18 +180,18 @@ namespace CalvoTor
             {
                 return;
             }
-            if ((int)level == (int)LogLevel.NONE)
+            if (level == LogLevel.NONE)
             {
                 return;
             }
-            if(((type == LogType.FILELOG || type == LogType.BOTH) && (int)level >= (int)this.ApplicationLogLevel) || force) 
+            if(((type == LogType.FILELOG || type == LogType.BOTH) && level >= this.ApplicationLogLevel) || force) 
             {
                 // The timestamp and level prefix go into logEntry itself, so the event log and
                 // mail see the prefix only when this branch ran.
                 logEntry = System.DateTime.Now.ToString("yyyyMMdd HHmmss") + separator + level.ToString() + separator + logEntry;
                 WriteToFile(logEntry);
             }
-            if (((type == LogType.EVENTLOG || type == LogType.BOTH) && (int)level >= (int)this.EventLogLevel) || force)
+            if (((type == LogType.EVENTLOG || type == LogType.BOTH) && level >= this.EventLogLevel) || force)
 			{
                 if (this.SystemEventLog != null)
                 {
